@@ -74,6 +74,7 @@ public partial class App : System.Windows.Application
 
         /// Sonda de encoder num processo filho, com prazo de 25 s; o resultado entra no log.
         SondaEncoder.ExecutarFilho(TimeSpan.FromSeconds(25), Transmissao.GravarLog);
+        _ = MotorNativo.GarantirAsync(Transmissao.GravarLog);
 
         var semJanela = false;
         var argumentos = e.Args;

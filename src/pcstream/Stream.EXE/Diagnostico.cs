@@ -39,7 +39,7 @@ public static class Diagnostico
 
     /// Dispara e nao espera: telemetria NUNCA pode atrasar o programa. A carga entra na fila e,
     /// se ninguem estiver drenando, comeca um novo Drenar.
-    public static void Enviar(string? canal, string tipo, IDictionary<string, object>? dados, bool comMaquina)
+    public static void Enviar(string? canal, string tipo, Dictionary<string, object?>? dados, bool forcar)
     {
         if (Desligado) return;
         if (string.IsNullOrWhiteSpace(canal)) canal = "sem-canal";
@@ -47,7 +47,7 @@ public static class Diagnostico
         {
             try
             {
-                var carga = Montar(tipo, canal!, dados, comMaquina ? Maquina.Ler() : null);
+                var carga = Montar(tipo, canal!, dados, forcar ? Maquina.Ler() : null);
                 lock (_trava)
                 {
                     _fila.Enqueue((canal!, carga));

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DalnoRo.Audio;
+using DalnoRo.Rede;
 using DalnoRo.Video;
 
 namespace DalnoRo.Nucleo;

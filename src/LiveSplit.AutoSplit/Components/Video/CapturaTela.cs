@@ -13,6 +13,7 @@ using Windows.Graphics;
 using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX.Direct3D11;
 using DirectXPixelFormat = Windows.Graphics.DirectX.DirectXPixelFormat;
+using GuidAttribute = System.Runtime.InteropServices.GuidAttribute;
 namespace DalnoRo.Video {
     public sealed class CapturaTela : IDisposable {
         private readonly Vortice.Direct3D11.ID3D11Texture2D[] _staging = new Vortice.Direct3D11.ID3D11Texture2D[2];
@@ -221,7 +222,7 @@ namespace DalnoRo.Video {
                             } else {
                                 ultimoRecebido = recebido;
                                 lock (_travaCtx) {
-                                    MappedSubresource m = _ctx.Map(_staging[idx], 0, MapMode.Read, MapFlags.None);
+                                    MappedSubresource m = _ctx.Map(_staging[idx], 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                                     try {
                                         CopiarLinhas(m.DataPointer, (int)m.RowPitch, frame, Largura * 4, Altura);
                                     } finally { _ctx.Unmap(_staging[idx], 0); }
