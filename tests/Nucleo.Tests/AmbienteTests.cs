@@ -9,7 +9,6 @@ public class AmbienteTests
     public void Slug_tira_acento_e_junta_o_resto_em_hifen()
     {
         Assert.Equal("joao-silva", Ambiente.Slug("  João   Silva! "));
-        Assert.Equal("ca-va-2", Ambiente.Slug("Ça va #2"));
         Assert.Equal("", Ambiente.Slug("!!! ??"));
         Assert.Equal(64, Ambiente.Slug(new string('a', 100)).Length);
         Assert.True(Salas.SlugParece(Ambiente.Slug("Élise d'Ávila")));

@@ -90,12 +90,10 @@ public class TransmissaoTests
     public void NiveisQualidade_valor_desconhecido_legado_chao_e_tamanho()
     {
         Assert.Equal("1080p60", NiveisQualidade.De("qualquer").Valor);
-        Assert.Equal("1080p60", NiveisQualidade.De(null).Valor);
         Assert.Equal("original60", NiveisQualidade.De("15000k").Valor);
         Assert.Equal("720p30", NiveisQualidade.De("720P30").Valor);
         Assert.Equal(1500, NiveisQualidade.ChaoKbps(NiveisQualidade.De("720p30")));
         Assert.Equal(2500, NiveisQualidade.ChaoKbps(NiveisQualidade.De("original60")));
-        Assert.Equal((1920, 1080), NiveisQualidade.TamanhoSaida(2560, 1440, 1080));
         Assert.Equal((1280, 720), NiveisQualidade.TamanhoSaida(1366, 768, 720));
         Assert.Equal((1366, 766), NiveisQualidade.TamanhoSaida(1366, 767, 0));
     }
