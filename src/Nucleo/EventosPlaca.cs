@@ -32,10 +32,11 @@ public static class EventosPlaca
         {
             using var log = new EventLog("System");
             var entradas = log.Entries;
+            var limite = desde.ToUniversalTime();
             for (int i = entradas.Count - 1; i >= 0 && r.Count < max; i--)
             {
                 var e = entradas[i];
-                if (e.TimeGenerated.ToUniversalTime() < desde.ToUniversalTime()) break;
+                if (e.TimeGenerated.ToUniversalTime() < limite) break;
                 if (DaPlaca(e)) r.Insert(0, Item(e));
             }
         }

@@ -91,7 +91,7 @@ public sealed class Captura : IDisposable
     private readonly float[] _fila = new float[Capacidade * 2];
     private int _inicio, _quadros;
     private bool _tocando;
-    private double _nivel = Alvo;
+    private double _nivel;          // média do nível da fila, desde que começou a tocar
 
     private Captura(WasapiRecorder rec) => _rec = rec;
 
@@ -155,7 +155,7 @@ public sealed class Captura : IDisposable
                 mix[i * 2] += _fila[q * 2];
                 mix[i * 2 + 1] += _fila[q * 2 + 1];
             }
-            if (passo < 0 && pega == n - 1 && pega > 0)
+            if (passo < 0 && pega == n - 1)
             {
                 int ultimo = (_inicio + pega - 1) % Capacidade;
                 mix[pega * 2] += _fila[ultimo * 2];

@@ -48,13 +48,15 @@ public partial class JanelaApp : Window
             try { json = e.TryGetWebMessageAsString(); } catch { json = e.WebMessageAsJson; }
             Tratar(json);
         };
+        // uma consulta só do versao.json; cada carregamento da página recebe o resultado dela
+        var nova = Atualizacao.ProcurarNova();
         web.CoreWebView2.NavigationCompleted += async (_, _) =>
         {
             Postar(Ponte.MsgVersao(Atualizacao.AtualTexto));
             if (Ambiente.AcharFfmpeg() == null)
                 Postar(Ponte.MsgAviso("Não achei o motor de vídeo (bin\\ffmpeg.exe). Extraia o .zip para uma pasta e abra o Stream.exe de lá."));
-            if (await Atualizacao.ProcurarNova() is { } nova)
-                Postar(Ponte.MsgAtualizacao(nova.Versao ?? "", nova.Novidades ?? "", false));
+            if (await nova is { } info)
+                Postar(Ponte.MsgAtualizacao(info.Versao ?? "", info.Novidades ?? "", false));
         };
         web.CoreWebView2.Navigate(App.SiteUrl);
     }
@@ -79,7 +81,7 @@ public partial class JanelaApp : Window
                 break;
             case "fontes":
                 var f = _painel.Fontes();
-                Postar(Ponte.MsgFontes(f.Telas!, f.TelaIdx, f.Audio, f.Qualidades, f.Atual));
+                Postar(Ponte.MsgFontes(f.Telas, f.TelaIdx, f.Audio, f.Qualidades, f.Atual));
                 break;
             case "video":
                 _painel.TelaDaSala(m.Tela);
