@@ -250,7 +250,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async void Baixar_Click(object s, RoutedEventArgs e)
     {
-        if (_tx.NoAr)
+        if (Transmitindo)
         {
             MessageBox.Show("Pare a transmissão antes de atualizar.",
                 "Transmitir", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -624,7 +624,7 @@ public partial class MainWindow : Window
 
     private void SalvarChave_Click(object s, RoutedEventArgs e)
     {
-        if (_tx.NoAr) { aoLog("Pare a transmissao antes de trocar a chave."); return; }
+        if (Transmitindo) { aoLog("Pare a transmissao antes de trocar a chave."); return; }
 
         if (!Salas.LerCodigo(txChave.Text, out var slug, out var chave)) return;
 
@@ -696,7 +696,7 @@ public partial class MainWindow : Window
 
     private void TrocarNome_Click(object s, RoutedEventArgs e)
     {
-        if (_tx.NoAr) { aoLog("Pare a transmissão antes de trocar o nome."); return; }
+        if (Transmitindo) { aoLog("Pare a transmissão antes de trocar o nome."); return; }
         var janela = new JanelaNome(_id?.Nome ?? "") { Owner = this };
         if (janela.ShowDialog() != true) return;
 
@@ -1021,7 +1021,7 @@ public partial class MainWindow : Window
             return;
         }
         // Live própria no ar: confirma antes de derrubar.
-        if (_tx.NoAr)
+        if (Transmitindo)
         {
             if (MessageBox.Show("Você está NO AR. Fechar agora derruba a transmissão.\n\nFechar mesmo assim?",
                                 "Transmitir", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
@@ -1029,7 +1029,7 @@ public partial class MainWindow : Window
                 e.Cancel = true;
                 return;
             }
-            _tx.Parar();
+            PararTudo();
         }
         SalvarConfig();
     }

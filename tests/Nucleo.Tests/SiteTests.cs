@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using DalnoRo.Nucleo;
 
 namespace Nucleo.Tests;
@@ -48,5 +51,40 @@ public class SiteTests
         using var site = new ServidorLocal(c => c == "/salas/publicas" ? (200, "{\"salas\":[{\"slug\":\"joao\"},{\"slug\":\"ana\"}]}") : (404, ""));
         Assert.True(await Salas.TemSalaAsync("Joao"));
         Assert.False(await Salas.TemSalaAsync("maria"));
+    }
+
+    [Fact]
+    public async Task LoginSite_EntrarAsync_nao_espera_o_prazo_numa_conexao_parada()
+    {
+        // o "navegador": um xdg-open no PATH que só anota a URL
+        var pasta = Directory.CreateTempSubdirectory().FullName;
+        var anotada = Path.Combine(pasta, "url");
+        var abridor = Path.Combine(pasta, "xdg-open");
+        File.WriteAllText(abridor, $"#!/bin/sh\necho \"$1\" > '{anotada}.tmp' && mv '{anotada}.tmp' '{anotada}'\n");
+        File.SetUnixFileMode(abridor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", pasta + ":" + path);
+        try
+        {
+            using var site = new ServidorLocal(c => c == "/salas/eu" ? (200, "{}") : (404, ""));
+            var login = LoginSite.EntrarAsync(_ => { });
+            while (!File.Exists(anotada)) await Task.Delay(50);
+            var q = LoginSite.LerForm(new Uri(File.ReadAllText(anotada).Trim()).Query.TrimStart('?'));
+            int porta = int.Parse(q["porta"]);
+
+            using var parada = new TcpClient();      // pré-conexão do navegador: não manda nada
+            await parada.ConnectAsync(IPAddress.Loopback, porta);
+            using var post = new TcpClient();
+            await post.ConnectAsync(IPAddress.Loopback, porta);
+            var corpo = $"estado={q["estado"]}&token=tk1&nome=Joao";
+            await post.GetStream().WriteAsync(Encoding.ASCII.GetBytes(
+                $"POST /sessao HTTP/1.1\r\nHost: x\r\nContent-Length: {corpo.Length}\r\n\r\n{corpo}"));
+
+            Assert.Same(login, await Task.WhenAny(login, Task.Delay(TimeSpan.FromSeconds(30))));
+            var r = await login;
+            Assert.True(r.Ok, r.Erro);
+            Assert.Equal(("tk1", "Joao"), (r.Sessao.Token, r.Sessao.Nome));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }

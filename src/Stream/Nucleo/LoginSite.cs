@@ -103,8 +103,12 @@ public static class LoginSite
                 {
                     cli.ReceiveTimeout = 10000;
                     cli.SendTimeout = 10000;
+                    // o ReceiveTimeout não vale pra leitura assíncrona: uma conexão
+                    // parada (pré-conexão do navegador) travaria o laço até o prazo
+                    using var leitura = CancellationTokenSource.CreateLinkedTokenSource(unido.Token);
+                    leitura.CancelAfter(cli.ReceiveTimeout);
                     Pedido pedido;
-                    try { pedido = await LerPedidoAsync(cli.GetStream(), unido.Token); }
+                    try { pedido = await LerPedidoAsync(cli.GetStream(), leitura.Token); }
                     catch { continue; }
                     if (pedido == null) continue;
 
