@@ -185,7 +185,7 @@ namespace DalnoRo.Video {
                 timeBeginPeriod(1);
                 try {
                     var sw = Stopwatch.StartNew();
-                    double frequencia = Stopwatch.Frequency / 60.0;
+                    double ticksPorQuadro = Stopwatch.Frequency / 60.0;
                     long n = 0;
                     int ultimoIdx = -1;
                     long ultimoRecebido = -1;
@@ -203,7 +203,7 @@ namespace DalnoRo.Video {
                                 pretos = 0;
                             }
                         }
-                        long devido = (long)(n * frequencia);
+                        long devido = (long)(n * ticksPorQuadro);
                         long agora = sw.ElapsedTicks;
                         if (agora < devido) {
                             long ms = (devido - agora) * 1000 / Stopwatch.Frequency;

@@ -71,9 +71,9 @@ public static class Diagnostico
                 if (_fila.Count == 0) { _drenando = false; return; }
                 item = _fila.Dequeue();
             }
-            var espera = DateTime.UtcNow - _ultimo;
-            if (espera.TotalSeconds < 3.2)
-                await Task.Delay(TimeSpan.FromSeconds(3.2) - espera).ConfigureAwait(false);
+            var desdeUltimo = DateTime.UtcNow - _ultimo;
+            if (desdeUltimo.TotalSeconds < 3.2)
+                await Task.Delay(TimeSpan.FromSeconds(3.2) - desdeUltimo).ConfigureAwait(false);
             _ultimo = DateTime.UtcNow;
             try
             {

@@ -57,7 +57,7 @@ public static class Maquina
     public static string Json(Perfil p) => System.Text.Json.JsonSerializer.Serialize(p ?? new Perfil());
 
     // =============================================================
-    // cenário de cada cuja
+    // cenário de cada parte
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     private struct MEMORYSTATUSEX
@@ -81,7 +81,7 @@ public static class Maquina
     private static void LerWindows(Perfil p)
     {
         int build = Environment.OSVersion.Version.Build;
-        string display = "", ubr = "", version = "";
+        string display = "", ubr = "", produto = "";
         try
         {
             using var nt = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
@@ -89,13 +89,13 @@ public static class Maquina
             {
                 display = (nt.GetValue("DisplayVersion") as string ?? nt.GetValue("ReleaseId") as string ?? "").Trim();
                 if (nt.GetValue("UBR") is { } ubrObj) ubr = ubrObj.ToString()!;
-                version = (nt.GetValue("ProductName") as string ?? "").Trim();
+                produto = (nt.GetValue("ProductName") as string ?? "").Trim();
                 if (int.TryParse(nt.GetValue("CurrentBuildNumber") as string, out var cb) && cb > 0) build = cb;
             }
         }
         catch { }
         p.Build = build;
-        p.Windows = NomeWindows(build, display, version) + $" ({build}{(ubr.Length > 0 ? "." + ubr : "")})";
+        p.Windows = NomeWindows(build, display, produto) + $" ({build}{(ubr.Length > 0 ? "." + ubr : "")})";
     }
 
     public static string NomeWindows(int build, string display, string produto)

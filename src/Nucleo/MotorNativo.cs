@@ -270,7 +270,7 @@ public sealed class MotorNativo : System.IDisposable
     {
         int cod = -1;
         try { cod = _proc!.ExitCode; } catch { }
-        bool ouros = NoAr;
+        bool estavaNoAr = NoAr;
         Mudar(false);
         if (_parando || _cts.IsCancellationRequested) return;
         if (cod == 3) return;   // sem permissão: o SemPermissao já foi dito
@@ -305,7 +305,7 @@ public sealed class MotorNativo : System.IDisposable
             try { Desistiu?.Invoke($"caiu {MaxReaberturas + 1} vezes"); } catch { }
             return;
         }
-        Diz($"motor nativo: saiu com {cod}{(ouros ? " no meio da live" : "")} — reabrindo ({_reaberturas}/{MaxReaberturas})");
+        Diz($"motor nativo: saiu com {cod}{(estavaNoAr ? " no meio da live" : "")} — reabrindo ({_reaberturas}/{MaxReaberturas})");
         System.Threading.Thread.Sleep(500);
         if (!_cts.IsCancellationRequested) Abrir();
     }

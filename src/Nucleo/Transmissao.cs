@@ -277,9 +277,9 @@ public sealed class Transmissao
     int TetoAgora()
     {
         if (_tetoAprendido <= 0) return _kbpsInicial;      // nunca falhou: sem teto nenhum
-        double minutos = (DateTime.UtcNow - _tetoDesde).TotalSeconds / SegParaAliviar;
-        if (minutos < 0) minutos = 0;
-        double relaxado = _tetoAprendido * Math.Pow(1 + AlivioDoTeto, minutos);
+        double periodos = (DateTime.UtcNow - _tetoDesde).TotalSeconds / SegParaAliviar;
+        if (periodos < 0) periodos = 0;
+        double relaxado = _tetoAprendido * Math.Pow(1 + AlivioDoTeto, periodos);
         return (int)Math.Max(Math.Min(relaxado * MargemDoTeto, _kbpsInicial), _tetoAprendido * MargemDoTeto);
     }
 
@@ -1390,7 +1390,7 @@ public sealed class Transmissao
     int _tentativas;
     static string? _filaProbeExe;
     static bool _filaProbeAceita = true;
-    static readonly object _travaWhip = new();
+    static readonly object _travaFila = new();
 
     /// <summary>
     /// Testa uma vez por executável se o ffmpeg aceita -thread_queue_size na entrada;
@@ -1399,7 +1399,7 @@ public sealed class Transmissao
     public static bool FfmpegAceitaFilaEntrada(string? exe)
     {
         if (string.IsNullOrEmpty(exe)) return true;
-        lock (_travaWhip)
+        lock (_travaFila)
         {
             if (exe == _filaProbeExe) return _filaProbeAceita;
         }
@@ -1421,7 +1421,7 @@ public sealed class Transmissao
             if (!aceita) GravarLog("ffmpeg: este build nao aceita -thread_queue_size na entrada — comando sem a fila");
         }
         catch { } // não rodou: assume aceito (o erro real apareceria na sessão mesmo)
-        lock (_travaWhip) { _filaProbeExe = exe; _filaProbeAceita = aceita; }
+        lock (_travaFila) { _filaProbeExe = exe; _filaProbeAceita = aceita; }
         return aceita;
     }
 

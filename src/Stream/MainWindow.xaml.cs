@@ -257,12 +257,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        bool aposExe = !string.IsNullOrWhiteSpace(_novaVersao?.Exe) && Atualizacao.PodeTrocarSozinho();
-        bool aposInst = !aposExe && !string.IsNullOrWhiteSpace(_novaVersao?.Instalador);
+        bool peloExe = !string.IsNullOrWhiteSpace(_novaVersao?.Exe) && Atualizacao.PodeTrocarSozinho();
+        bool peloInstalador = !peloExe && !string.IsNullOrWhiteSpace(_novaVersao?.Instalador);
 
         // Nem .exe nem instalador no release: tudo que dá pro usuário fazer é
         // abrir o link — então abre na hora.
-        if (!aposExe && !aposInst)
+        if (!peloExe && !peloInstalador)
         {
             AbrirNoNavegador(_linkUpdate);
             return;
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
             var progresso = new Progress<double>(p =>
                 lbUpdateTexto.Text = $"Baixando… {p:0}%");
 
-            if (aposInst)
+            if (peloInstalador)
             {
                 // Instalador: o Windows pede permissão uma vez; depois é igual
                 // a qualquer programa — o instalador atualiza e reabre o Stream.
