@@ -58,9 +58,8 @@ namespace DalnoRo.Video {
             if (hMonitor == IntPtr.Zero) throw new ArgumentException("monitor sem HMONITOR");
 
             FeatureLevel[] niveis = { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
-            SharpGen.Runtime.Result r = D3D11.D3D11CreateDevice(null, DriverType.Hardware,
-                DeviceCreationFlags.BgraSupport, niveis, out _dev, out _ctx);
-            r.CheckError();
+            D3D11.D3D11CreateDevice(null, DriverType.Hardware,
+                DeviceCreationFlags.BgraSupport, niveis, out _dev, out _ctx).CheckError();
             using (IDXGIDevice dxgi = _dev.QueryInterface<IDXGIDevice>()) {
                 IntPtr win;
                 HrExt.CheckError(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out win));

@@ -136,7 +136,6 @@ public sealed class MotorNativo : System.IDisposable
 
     private void Abrir()
     {
-        string pipe = _pipe;
         ProcessStartInfo psi = new(Caminho)
         {
             UseShellExecute = false,
@@ -148,7 +147,7 @@ public sealed class MotorNativo : System.IDisposable
         {
             $"--servidor={_op.Servidor}", $"--canal={_op.Canal}", $"--chave={_op.Chave}",
             $"--hmon={_op.HMon.ToInt64()}", $"--kbps={_op.Kbps}", $"--altura={_op.Altura}", $"--fps={_op.Fps}",
-            $"--audio-pipe={pipe}",
+            $"--audio-pipe={_pipe}",
             $"--encoder={System.Environment.GetEnvironmentVariable("DALNORO_MOTOR_ENCODER") ?? "auto"}",
         })
         {

@@ -33,8 +33,7 @@ public static class NiveisQualidade
     /// o 720p em 1500 kbps.</summary>
     public static int ChaoKbps(Nivel n)
     {
-        int altura = n.Altura;
-        return altura is > 0 and <= 720 ? 1500 : 2500;
+        return n.Altura is > 0 and <= 720 ? 1500 : 2500;
     }
 
     /// <summary>O tamanho que o quadro transmitido usa dentro do monitor:

@@ -739,8 +739,6 @@ public sealed class Transmissao
 
         if (primeira)
         {
-            var canal = _op.Canal;
-            var evento = "inicio";
             var info = new Dictionary<string, object?>
             {
                 ["monitor"] = _op.Monitor,
@@ -759,7 +757,7 @@ public sealed class Transmissao
                 ["capturaOpcao"] = _op.CapturaNova ? "nova" : "antiga",
                 ["audio"] = audio.Descricao
             };
-            Diagnostico.Enviar(canal, evento, info, forcar: true);
+            Diagnostico.Enviar(_op.Canal, "inicio", info, forcar: true);
         }
 
         TransporteWebRtc? web = null;
@@ -869,7 +867,7 @@ public sealed class Transmissao
             web.Publicar(Transporte.UrlWhip(_op.Canal), Transporte.TokenWhip(_op.Canal, chave!),
                 KbpsEfetivo, canalLeve != null ? Transporte.UrlWhip(canalLeve) : null,
                 canalLeve != null ? Transporte.TokenWhip(canalLeve, chave!) : null,
-                900);
+                Simulcast.Kbps);
         }
     }
 

@@ -34,13 +34,6 @@ public static class Transporte
             return sdp;
         string crlf = sdp.Contains("\r\n") ? "\r\n" : "\n";
         var linhas = new List<string>(sdp.Split(crlf, StringSplitOptions.None));
-        var pts = new List<string>();
-        foreach (var l in linhas)
-        {
-            var m = Regex.Match(l, @"^a=rtpmap:(\d+)\s+H264/90000", RegexOptions.IgnoreCase);
-            if (m.Success)
-                pts.Add(m.Groups[1].Value);
-        }
         var saida = new List<string>(linhas.Count + 4);
         foreach (var l in linhas)
         {

@@ -77,8 +77,7 @@ public partial class App : System.Windows.Application
         _ = MotorNativo.GarantirAsync(Transmissao.GravarLog);
 
         var semJanela = false;
-        var argumentos = e.Args;
-        foreach (var a in argumentos)
+        foreach (var a in e.Args)
         {
             /// `--painel` abre a MainWindow em vez da janela normal.
             if (string.Equals(a, "--painel", StringComparison.OrdinalIgnoreCase)) { semJanela = true; continue; }
