@@ -41,7 +41,7 @@ public static class PrioridadeGpu
     public static int PedirRealtime(IntPtr? processo = null)
     {
         if (Desligada || !TemPrivilegio()) return -1;
-        return (int)D3DKMTSetProcessSchedulingPriorityClass(processo ?? GetCurrentProcess(), REALTIME);
+        return D3DKMTSetProcessSchedulingPriorityClass(processo ?? GetCurrentProcess(), REALTIME);
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
