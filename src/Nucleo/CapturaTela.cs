@@ -211,11 +211,12 @@ namespace DalnoRo.Video {
                         }
                         n++;
 
+                        // o contador antes do indice: quadro que chega entre os dois nao passa por ja copiado
+                        long recebido = Interlocked.Read(ref _quadrosRecebidos);
                         int idx = Volatile.Read(ref _prontoIdx);
                         if (idx < 0) {
                             if (ultimoIdx < 0) Array.Clear(frame, 0, frame.Length);
                         } else {
-                            long recebido = Interlocked.Read(ref _quadrosRecebidos);
                             if (recebido == ultimoRecebido) {
                                 Interlocked.Increment(ref _duplicados);
                             } else {

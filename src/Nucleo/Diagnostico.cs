@@ -1,4 +1,5 @@
 namespace DalnoRo.Nucleo;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -27,7 +28,7 @@ public static class Diagnostico
             ["tipo"] = tipo ?? "app",
             ["canal"] = canal ?? "",
             ["app"] = Atualizacao.AtualTexto,
-            ["quando"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["quando"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
             ["origem"] = "app",
         };
         if (dados != null)

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 
 namespace DalnoRo.Nucleo;
 
@@ -17,7 +18,7 @@ public static class EventosPlaca
         try { texto = e.Message.Replace("\r", " ").Replace("\n", " ").Trim(); } catch { texto = ""; }
         return new()
         {
-            ["quando"] = e.TimeGenerated.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["quando"] = e.TimeGenerated.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
             ["fonte"] = e.Source,
             ["id"] = (int)(e.InstanceId & 0xFFFF),
             ["texto"] = texto.Length > 200 ? texto[..200] : texto,

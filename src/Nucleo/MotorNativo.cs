@@ -109,7 +109,7 @@ public sealed class MotorNativo : System.IDisposable
     private System.Threading.Thread? _audio, _leitor;
     private bool _jaEsteveNoAr, _parando;
     private System.DateTime _desde, _noArDesde;
-    private int _reconexoes, _reaberturas;
+    private int _reconexoes, _reaberturas, _seguidas;
     // o que o motor contou no arranque (vai nas estatísticas da transmissão no diagnóstico)
     private string _captura = "", _encoder = "", _placa = "";
     private int _w, _h;
@@ -233,6 +233,7 @@ public sealed class MotorNativo : System.IDisposable
                         ["bitrateK"] = _op.Kbps, ["fps"] = _op.Fps, ["transporte"] = "libwebrtc", ["automatico"] = true,
                     }, true);
                 }
+                _seguidas = 0;
                 Mudar(true);
                 break;
             case "estado" when Str(j, "valor") == "reconectando":
@@ -293,7 +294,8 @@ public sealed class MotorNativo : System.IDisposable
             return;
         }
         // Já esteve no ar e caiu: segunda chance automática.
-        if (++_reaberturas > MaxReaberturas)
+        _reaberturas++;
+        if (++_seguidas > MaxReaberturas)
         {
             Diagnostico.Enviar(_op.Canal, "falha", new Dictionary<string, object?>
             {
@@ -304,7 +306,7 @@ public sealed class MotorNativo : System.IDisposable
             try { Desistiu?.Invoke($"caiu {MaxReaberturas + 1} vezes"); } catch { }
             return;
         }
-        Diz($"motor nativo: saiu com {cod}{(estavaNoAr ? " no meio da live" : "")} — reabrindo ({_reaberturas}/{MaxReaberturas})");
+        Diz($"motor nativo: saiu com {cod}{(estavaNoAr ? " no meio da live" : "")} — reabrindo ({_seguidas}/{MaxReaberturas})");
         System.Threading.Thread.Sleep(500);
         if (!_cts.IsCancellationRequested) Abrir();
     }
@@ -327,6 +329,7 @@ public sealed class MotorNativo : System.IDisposable
             if (_proc != null && !_proc.WaitForExit(4000)) _proc.Kill(entireProcessTree: true);
         }
         catch { }
+        _proc = null;
         _cts.Cancel();
         Reporte.Parar();
         Mudar(false);

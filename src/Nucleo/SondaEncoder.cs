@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -89,7 +90,7 @@ namespace DalnoRo.Nucleo
         public static async Task<SondaResultado> ExecutarFilho(TimeSpan limite, Action<string> log)
         {
             log ??= _ => { };
-            var r = new SondaResultado { Quando = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") };
+            var r = new SondaResultado { Quando = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) };
             string? arquivo = null;
             try
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using Vortice.MediaFoundation;
 using Vortice.Direct3D11;
@@ -17,7 +18,7 @@ namespace DalnoRo.Video {
 
         public static SondaResultado Sondar() {
             var res = new SondaResultado { App = Atualizacao.AtualTexto,
-                Quando = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") };
+                Quando = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) };
             try { MediaFactory.MFStartup(false).CheckError(); }
             catch (Exception ef) { res.Erro = "MFStartup: " + ef.Message; return res; }
             try {

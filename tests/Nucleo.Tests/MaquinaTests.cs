@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using DalnoRo.Nucleo;
 
@@ -17,6 +18,16 @@ public class MaquinaTests
         using var sem = JsonDocument.Parse(Diagnostico.Montar("fim", null!, null, null));
         Assert.Equal("", sem.RootElement.GetProperty("canal").GetString());
         Assert.False(sem.RootElement.TryGetProperty("maquina", out _));
+        // a hora vai em ISO 8601 mesmo numa máquina com calendário budista (th-TH)
+        var antes = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            using var tai = JsonDocument.Parse(Diagnostico.Montar("app", "joao", null, null));
+            var quando = DateTime.ParseExact(tai.RootElement.GetProperty("quando").GetString()!, "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            Assert.Equal(DateTime.UtcNow.Year, quando.Year);
+        }
+        finally { CultureInfo.CurrentCulture = antes; }
     }
 
     [Fact]
