@@ -95,6 +95,8 @@ public sealed class MotorNativo : System.IDisposable
 
     /// <summary>True quando o motor está entregando frames.</summary>
     public bool NoAr { get; private set; }
+    /// <summary>Quedas desta live: reconexões e reaberturas.</summary>
+    public int Quedas => _reconexoes + _reaberturas;
     public event System.Action<bool>? Mudou;
     public event System.Action<string>? Log;
     /// <summary>Desistiu de reabrir (falha, ou caiu várias vezes) — o texto é o motivo curto.</summary>

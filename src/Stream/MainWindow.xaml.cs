@@ -983,9 +983,10 @@ public partial class MainWindow : Window
     /// </summary>
     private void PintarStatusNoAr()
     {
-        if (!_tx.NoAr) return;
+        if (!NoAr) return;
+        int quedas = _motor?.Quedas ?? _tx.Quedas;
         var linha = new List<string> { "NO AR" };
-        if (_tx.Quedas > 0) linha.Add(_tx.Quedas == 1 ? "1 queda" : $"{_tx.Quedas} quedas");
+        if (quedas > 0) linha.Add(quedas == 1 ? "1 queda" : $"{quedas} quedas");
         if (_viewers >= 0) linha.Add(_viewers == 1 ? "1 assistindo" : $"{_viewers} assistindo");
         lbStatus.Text = string.Join("  ·  ", linha);
     }
